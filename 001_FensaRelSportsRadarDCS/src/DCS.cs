@@ -150,9 +150,8 @@ namespace FensaRel.SportsRadarDCS
             {
                 WriteToApplicationLog("Error initializing application", EventLogEntryType.Error);
                 WriteToApplicationLog(ex.Message, EventLogEntryType.Error);
-                // Stop is requested, but execution continues, so the WCF host below is created
-                // even after a failed start.
                 this.Stop();
+                return;
             }          
             this.CreateServiceHost();
         }
@@ -256,7 +255,7 @@ namespace FensaRel.SportsRadarDCS
         {
             try
             {
-                wcfHost.Close();
+                wcfHost?.Close();
             }
             catch (CommunicationException ex)
             {
