@@ -389,7 +389,7 @@ namespace FensaRel.SportsRadarDCS
                 WriteToApplicationLog(e.InnerException.Message, EventLogEntryType.Error);
             }
             // count the errors and stop the service after a while
-            if (errorCount++ > ERRORLIMIT)
+            if (++errorCount == ERRORLIMIT)
             {
                 WriteToApplicationLog("Too many errors. Shutting down service.", EventLogEntryType.Error);
                 this.Stop();
