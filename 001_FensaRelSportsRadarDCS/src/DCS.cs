@@ -377,9 +377,7 @@ namespace FensaRel.SportsRadarDCS
 
         private void SR3600Error(string message, Exception e)
         {
-            // The caller's message is logged as Information; only the exception text is logged as
-            // Error.
-            WriteToApplicationLog(message, EventLogEntryType.Information);
+            WriteToApplicationLog(message, EventLogEntryType.Error);
             if (e != null)
             {
                 WriteToApplicationLog(e.Message, EventLogEntryType.Error);
