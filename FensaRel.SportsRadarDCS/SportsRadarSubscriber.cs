@@ -49,7 +49,7 @@ namespace FensaRel.SportsRadarDCS
         }
 
         /// <summary>
-        /// This is incremented only after a callback succeeds, and nothing shown reads it.
+        /// This is incremented only after a callback succeeds, and nothing reads it.
         /// </summary>
         public int CallCount
         {
