@@ -76,7 +76,7 @@ namespace FensaRel.SportsRadarDCS
             // This is here to eliminate a startup dependency for SQL on SR3600DCS
             // otherwise we should probably list SQL as a dependency
             // and just fail
-            Thread.Sleep((int)TimeSpan.FromSeconds(12).TotalMilliseconds);
+            Thread.Sleep(TimeSpan.FromSeconds(12));
             dataPoints = 0;
             errorCount = 0;
 
